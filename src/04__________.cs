@@ -339,7 +339,7 @@ namespace GarnoRa
             // These identity values repeat the ReleaseVerifier constants, so both must change
             // together.
             if (Json.Number(manifest, "schema_version") != 1
-                || Json.Text(manifest, "product", 64, true) != "EvnotraAssistant"
+                || Json.Text(manifest, "product", 64, true) != ReleaseVerifier.Product
                 || Json.Text(manifest, "creator", 64, true) != "MiteRio"
                 || Json.Text(manifest, "version", 32, true) != "1.7.0")
                 throw new ReleaseVerificationException("当前版本与官方版本不一致，请从官网重新下载田园助手。");
@@ -361,8 +361,8 @@ namespace GarnoRa
 
     internal static class ReleaseVerifier
     {
-        internal const string Product = "EvnotraAssistant", Creator = "MiteRio", Version = "1.7.0";
-        internal const string ManifestUrl = "https://downloads.example/assets/downloads/EvnotraAssistant-1.7.0.release.json";
+        internal const string Product = AppInfo.Product, Creator = "MiteRio", Version = "1.7.0";
+        internal const string ManifestUrl = AppInfo.ReleaseManifestUrl;
         private const int ExeLimit = 26214400, ConfigLimit = 65536;
         public static void VerifyCurrentInstallation(CancellationToken cancellation)
         {

@@ -190,56 +190,6 @@ namespace GarnoRa {
       catch (InvalidOperationException) { }
     }
 
-    async Task LoginAsync() {
-      if (busy || signingOut || WorkspaceSession) return;
-      if (username.Text.Trim().Length == 0 || password.Text.Length == 0) { State("请输入账号和密码。", true); return; }
-      // Each sign-in takes a new generation, so any callback still queued by an earlier poll loop
-      // or sign-in is dropped by OnUi.
-      var epoch = generation = generation + 1;
-      var token = (sessionCancellation = new CancellationTokenSource()).Token;
-      busy = true; UpdateControls(); State("正在登录…");
-      try {
-        // A verification or captcha rejection gets one retry with a captcha token. A null token
-        // means no token was obtained, and the finally block restores the controls. A second
-        // failure leaves the loop as an ApiException.
-        while (true) {
-          try { await portal.LoginAsync(username.Text.Trim(), password.Text, token); break; }
-          catch (ApiException error) when (error.Code == "email_not_verified" || error.Code == "INVALID_X_CAPTCHA_RESPONSE") {
-            var nextToken = await RequestCaptchaTokenAsync(token);
-            if (nextToken == null) return;
-            await portal.LoginAsync(username.Text.Trim(), password.Text, nextToken, token);
-            break;
-          }
-        }
-        if (!ReferenceEquals(sessionCancellation, null) && token.IsCancellationRequested) return;
-        // A sign-out or stop during the awaits above bumps generation, and then this attempt must
-        // not open the workspace.
-        if (epoch != generation) return;
-        portal.StartLocalSession();
-        await RefreshDogtagAsync(false, epoch);
-        await LoadPreferencesAsync();
-        await RefreshMatchesAsync();
-        // The password is cleared only after every step above succeeds, so a failed attempt keeps
-        // it for the next try.
-        password.Clear(); workspaceOpened = true;
-        State("已登录；预览可随时启动。");
-        ShowWorkspace();
-        ShowAccount();
-      } catch (ApiException error) {
-        State(error.Message, true);
-      } finally {
-        // Shared state is only touched if this attempt is still current. A sign-out requested
-        // meanwhile is finished here, and a close requested meanwhile goes ahead now that the
-        // attempt has settled.
-        if (epoch == generation) {
-          busy = false;
-          if (signingOut) await FinishSignOutAsync(epoch);
-          else if (closing) Close();
-          else UpdateControls();
-        }
-      }
-    }
-
     void Start() {
       if (busy || !WorkspaceSession || pollTask != null) return;
       // A new generation drops callbacks from any previous loop. The gate is bound to the account
@@ -254,48 +204,6 @@ namespace GarnoRa {
       // The loop runs on the thread pool, so every control change inside it must go through OnUi.
       pollTask = Task.Run(() => PollLoop(epoch, gate, token));
       UpdateControls();
-    }
-
-    async Task PollLoop(int epoch, EventGate gate, CancellationToken token) {
-      // The first match refresh during a listening session is due one minute after it starts.
-      nextMatchRefreshUtc = DateTime.UtcNow.AddMinutes(1);
-      try {
-        while (!token.IsCancellationRequested && await portal.PollAsync(gate, TimeSpan.FromSeconds(token.IsCancellationRequested ? 0 : 25), token)) {
-          if (portal.AccountInfo != null) OnUi(epoch, () => ShowAccount());
-          var items = portal.ReadyEvents(gate.SteamId);
-          // Only non-empty batches are acknowledged, and never after cancellation. The events are
-          // displayed after acknowledgement.
-          if (!token.IsCancellationRequested && items.Length > 0) await portal.AcknowledgeAsync(gate, items, token);
-          if (token.IsCancellationRequested) break;
-          var diagnostic = diagnostics.Snapshot();
-          OnUi(epoch, () => diagnostics.ShowServer(diagnostic));
-          if (token.IsCancellationRequested) break;
-          await WaitProgressAsync(epoch, TimeSpan.FromSeconds(1), token);
-          if (token.IsCancellationRequested) break;
-          await DiagnosticProbeIfDueAsync(epoch, false, token);
-          if (token.IsCancellationRequested) break;
-          await MatchesIfDueAsync(epoch, false, token);
-          foreach (var item in items) {
-            var display = OpponentDisplay.FromEvent(item);
-            // Profile changes are recorded only for events that carry opponent data. Otherwise
-            // changed is false.
-            var changed = display.HasData && profiles.Observe(display.Row.Id, display.Row.Username, display.Row.Kills, display.Row.Deaths, display.Weapon);
-            OnUi(epoch, () => AddEvent(item, changed));
-          }
-        }
-      } catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
-        catch (IdentityException error) { await StopAsync(error.Message); return; }
-        catch (ApiException error) { if (error.RequiresReauthentication) { await StopAsync(error.Message); return; } OnUi(epoch, () => State(error.Message, true)); }
-        catch (Exception) { OnUi(epoch, () => State("连接中断，可以重新开始。", true)); }
-        finally {
-          pollCancellation.Dispose();
-          // While the form is closing, diagnostics and controls are left alone. Otherwise pollTask
-          // is cleared on the UI thread, but only if this loop's generation is still current.
-          if (!closing) {
-          diagnostics.Pause();
-          OnUi(epoch, () => { pollTask = null; if (!busy) UpdateControls(); });
-        }
-      }
     }
 
     void StopForIdentity(string message) {

@@ -203,6 +203,13 @@ namespace GarnoRa
 
         static void Require(bool condition, string message) { if (!condition) throw new Exception("Match reports: " + message); }
 
+        static void Throws<TException>(Action action) where TException : Exception
+        {
+            try { action(); }
+            catch (TException) { return; }
+            throw new Exception("Match reports: expected " + typeof(TException).Name);
+        }
+
         internal static Dictionary<string, object> MatchData(string id = Id, bool partial = false)
         {
             return new Dictionary<string, object>

@@ -17,6 +17,12 @@ namespace GarnoRa
         private static readonly List<string> results = new List<string>();
         private const string Steam = "76561199204533147";
         private static void Check(bool value, string message) { if (!value) throw new Exception(message); }
+        private static void Throws<TException>(Action action) where TException : Exception
+        {
+            try { action(); }
+            catch (TException) { return; }
+            throw new Exception("expected " + typeof(TException).Name);
+        }
         /// <summary>
         /// A failure is rethrown with the test name, so Run stops at the first failure and returns
         /// nothing.
