@@ -125,6 +125,7 @@ namespace GarnoRa
                         using (Bitmap bitmap = new Bitmap(form.Width, form.Height))
                         {
                             form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+                            CreateChildren(form, bitmap, form.RectangleToScreen(form.ClientRectangle).Location - (Size)form.Location);
                             bitmap.Save(args[1], System.Drawing.Imaging.ImageFormat.Png);
                         }
                         form.Hide();
@@ -143,6 +144,7 @@ namespace GarnoRa
                         using (Bitmap bitmap = new Bitmap(form.Width, form.Height))
                         {
                             form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+                            CreateChildren(form, bitmap, form.RectangleToScreen(form.ClientRectangle).Location - (Size)form.Location);
                             bitmap.Save(args[1], System.Drawing.Imaging.ImageFormat.Png);
                         }
                         form.Hide();
@@ -225,7 +227,7 @@ namespace GarnoRa
             }
         }
 
-        private static void CreateChildren(Control control)
+        private static void CreateChildren(Control control, Bitmap capture = null, Point origin = default(Point))
         {
             // Reading Handle forces this control's window handle to exist even where CreateControl
             // would skip it, so controls on tab pages never shown still get drawn by DrawToBitmap.
@@ -233,7 +235,23 @@ namespace GarnoRa
             control.CreateControl();
             foreach (Control child in control.Controls)
             {
-                CreateChildren(child);
+                // With a capture, each visible child is drawn again at its offset, with its own
+                // children inside it: Mono's Form.DrawToBitmap paints only the form's own
+                // background, while Windows already drew the same pixels there.
+                if (capture == null)
+                {
+                    CreateChildren(child);
+                }
+                else if (child.Visible && child.Width > 0 && child.Height > 0)
+                {
+                    using (Bitmap part = new Bitmap(child.Width, child.Height))
+                    using (Graphics graphics = Graphics.FromImage(capture))
+                    {
+                        child.DrawToBitmap(part, new Rectangle(Point.Empty, part.Size));
+                        CreateChildren(child, part, Point.Empty);
+                        graphics.DrawImage(part, origin + (Size)child.Location);
+                    }
+                }
             }
         }
     }

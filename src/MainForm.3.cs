@@ -158,18 +158,7 @@ namespace GarnoRa {
             diagnosticExport.Click += (sender, eventArgs) => ExportDiagnostic();
             BuildUpdateControls(diagnosticsPage, 466);
             diagnosticClock.Interval = 1000;
-            // The tick handler always refreshes the view. Recoverable errors from a passive probe
-            // are swallowed and any other error is rethrown.
-            diagnosticClock.Tick += async (sender, eventArgs) =>
-            {
-                try {
-                    if (diagnostics.ShouldPassiveProbe(overlayEnabled.Checked)) await MeasureDiagnosticAsync();
-                } catch (Exception unexpected) {
-                    if (!PortalClient.IsRecoverable(unexpected)) throw;
-                } finally {
-                    RefreshDiagnosticView();
-                }
-            };
+            diagnosticClock.Tick += DiagnosticsTimer_Tick;
             diagnosticClock.Start();
             RefreshDiagnosticView();
         }
@@ -243,23 +232,24 @@ namespace GarnoRa {
             nextDiagnosticProbeUtc = DateTime.UtcNow.AddSeconds(8);
             RefreshDiagnosticView();
             try {
-                double? value = await Task.Run(async () =>
+                double? value = await Task.Run(() =>
                 {
                     var stopwatch = Stopwatch.StartNew();
-                    PortalSnapshot current = await portal.PollAsync(cancellation.Token);
+                    portal.MeasureConnection(cancellation.Token);
                     // The result is dropped if a newer measurement replaced this token or the
                     // diagnostics were reset meanwhile.
-                    if (current == null || !object.ReferenceEquals(diagnosticCancellation, cancellation) || diagnostics.Revision != epoch) return (double?)null;
+                    if (!object.ReferenceEquals(diagnosticCancellation, cancellation) || diagnostics.Revision != epoch) return (double?)null;
                     // A successful poll also counts as a received packet for this revision.
                     diagnostics.ObservePacket(epoch, false, false, 0, 0, null);
-                    // The elapsed time covers the whole PollAsync call, including service
+                    // The elapsed time covers the whole account request, including service
                     // processing.
                     return (double?)stopwatch.ElapsedMilliseconds;
                 });
                 if (value.HasValue && !closing) {
                     // A rejected probe is raised as a cancellation so it goes through the same
                     // catch as a cancelled request.
-                    if (!diagnostics.Probe(epoch, value.Value)) throw new OperationCanceledException();
+                    if (diagnostics.Revision != epoch) throw new OperationCanceledException();
+                    diagnostics.Probe(epoch, value.Value);
                     diagnosticResult.Text = "已完成测量。";
                 }
             } catch (Exception error) {

@@ -32,6 +32,7 @@ namespace GarnoRa {
     readonly Button diagnosticMeasure = new(), diagnosticExport = new();
     readonly Timer diagnosticClock = new(); DateTime nextDiagnosticProbeUtc = DateTime.MinValue;
     readonly OpponentOverlay overlay = new();
+    readonly ScreenEffects effects = new(); readonly SoundFeedback sound = new(); readonly PaperSlider volume = new();
     readonly TextBox username = new(), password = new();
     readonly Button login = new(), logout = new(), listen = new();
     readonly CheckBox overlayEnabled = new(); readonly Button displayChoice = new(); readonly ContextMenuStrip displayMenu = new();
@@ -78,6 +79,7 @@ namespace GarnoRa {
       var hurt = new Button(); ButtonAt(hurt, "死亡预览", 457, 15, 103, 31, false); hurt.Font = Theme.Font(9f); hurt.Click += (o, z) => Demo(3); combat.Controls.Add(hurt);
       mutePersonal.Text = "屏蔽机器人个人提示"; mutePersonal.SetBounds(23, 110, 284, 26); mutePersonal.FlatStyle = FlatStyle.Flat;
       mutePersonal.AccessibleName = "屏蔽机器人个人提示，验证码保留"; combat.Controls.Add(mutePersonal);
+      combat.Controls.Add(LabelAt("音量", 312, 110, 33, 22, 9f, Theme.Muted)); volume.SetBounds(345, 106, 214, 24); combat.Controls.Add(volume);
       preferenceStatus.SetBounds(23, 140, 445, 25); preferenceStatus.Font = Theme.Font(8.5f); preferenceStatus.ForeColor = Theme.Muted;
       preferenceStatus.Text = "验证码保留，设置随账号保存。"; combat.Controls.Add(preferenceStatus);
       ButtonAt(retryPreferences, "重试", 489, 130, 70, 29, false); retryPreferences.Font = Theme.Font(9f); retryPreferences.Visible = false; combat.Controls.Add(retryPreferences);
@@ -101,7 +103,7 @@ namespace GarnoRa {
       copyId.Click += (o, z) => { var id = SelectedRecordId(); if (id == null) return; try { Clipboard.SetText(id); State("已复制玩家 ID"); } catch (ExternalException) { State("暂时无法访问剪贴板，请重试。", true); } };
 
       BuildWorkspaceFooter();
-      login.Click += async (o, z) => await LoginAsync(); logout.Click += async (o, z) => await LogoutAsync(); listen.Click += async (o, z) => await SetListeningAsync();
+      login.Click += async (o, z) => await LoginAsync(); logout.Click += async (o, z) => await LogoutAsync(); listen.Click += OnToggleClick;
       // Only a plain Enter submits the sign-in. SuppressKeyPress keeps the key from reaching the
       // text box.
       password.KeyDown += async (o, e) => { if (e.KeyCode != Keys.Enter || e.Control || e.Alt || e.Shift) return; e.SuppressKeyPress = true; await LoginAsync(); };
@@ -202,7 +204,7 @@ namespace GarnoRa {
       State("连接中…");
       lastEvent.Text = "";
       // The loop runs on the thread pool, so every control change inside it must go through OnUi.
-      pollTask = Task.Run(() => PollLoop(epoch, gate, token));
+      pollTask = Task.Run(() => PollLoopAsync(epoch, gate, token));
       UpdateControls();
     }
 
@@ -222,21 +224,12 @@ namespace GarnoRa {
       portal.Clear(); ClearPrivateViews(); State(message, true); UpdateControls();
     }
 
-    async Task LogoutAsync() {
-      if (busy || signingOut) return;
-      var epoch = generation = generation + 1;
-      // Outstanding work is cancelled before the portal is cleared. signingOut keeps sign-in
-      // disabled until FinishSignOutAsync completes.
-      if (pollCancellation != null) pollCancellation.Cancel();
-      if (sessionCancellation != null) sessionCancellation.Cancel();
-      portal.Clear();
-      signingOut = true;
-      busy = true; UpdateControls();
-      await FinishSignOutAsync(epoch);
-    }
+    // SignOutAsync detaches the session before its first await, revokes it on the server with a
+    // bounded wait and clears the private views.
+    Task LogoutAsync() => SignOutAsync();
 
     void ClearFeedback() {
-      overlay.Clear();
+      overlay.Clear(); effects.Clear(); sound.Clear();
     }
 
     bool PreferenceSessionCurrent(int epoch, string steam) {
@@ -294,7 +287,7 @@ namespace GarnoRa {
       try {
         // The request is cancelled by either a newer preference request or the end of the session.
         using (var linked = CancellationTokenSource.CreateLinkedTokenSource(token, sessionCancellation == null ? CancellationToken.None : sessionCancellation.Token))
-          ApplyPreferences(await portal.UpdateNotificationPreferencesAsync(linked.Token));
+          ApplyPreferences(await Task.Run(() => portal.Preferences(linked.Token)));
       } catch (ApiException error) {
         // Identity failures end the session before any staleness check.
         if (PreferenceIdentityError(error)) return;
@@ -334,7 +327,7 @@ namespace GarnoRa {
       UpdateControls();
       try {
         using (var linked = CancellationTokenSource.CreateLinkedTokenSource(token, sessionCancellation == null ? CancellationToken.None : sessionCancellation.Token))
-          ApplyPreferences(await portal.UpdateNotificationPreferencesAsync(preferences.WithMuted(desired), linked.Token));
+          ApplyPreferences(await Task.Run(() => portal.SavePreferences(desired, preferences.Version, linked.Token)));
       } catch (ApiException error) {
         if (PreferenceIdentityError(error)) return;
         if (!token.IsCancellationRequested && PreferenceSessionCurrent(epoch, steam)) {

@@ -24,7 +24,7 @@ namespace GarnoRa {
             hornResult.Text = "正在提交…";
             ApplyFeatureAccess();
             try {
-                var result = await Task.Run(() => portal.SendHorn(text, requestId, token));
+                var result = await Task.Run(() => portal.SendHorn(requestId, text, token));
                 // After the await the session may have changed or ended. Results for an older
                 // epoch or another Steam ID are dropped rather than written into the current
                 // account's view.

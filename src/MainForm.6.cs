@@ -86,7 +86,7 @@ namespace GarnoRa
         private async void OnToggleClick(object sender, EventArgs e)
         {
             // A non-null poll task means listening is active.
-            if (pollTask != null) await StopAsync("已暂停监听");
+            if (pollTask != null) await PollSafeAsync("已暂停监听");
             else Start();
         }
 

@@ -158,7 +158,6 @@ namespace GarnoRa {
             else State("提示已关闭", false);
         }
         async void OnShutdownClosing(object sender, FormClosingEventArgs e) {
-            GuardClosing(e);
             if (e.Cancel || closing) return;
             // This first close is cancelled so sign-out gets up to 1500 ms. Close is called again
             // afterwards and passes through this handler again.

@@ -109,7 +109,7 @@ namespace GarnoRa {
             FeatureLabel(hornResult, hornPage, 22, 341, 536, 70);
             hornSend.Click += async delegate { await SendHornAsync(); };
             hornRefresh.Click += async delegate { await LoadDogtagAsync(false); };
-            hornCheck.Click += async delegate { await SendHornAsync(); };
+            hornCheck.Click += async delegate { await LoadDogtagAsync(false); };
 
             broadcastPage.Controls.Add(HeadingAt("击杀播报", 22, 15, 300, 38, 24.0f, Theme.Ink));
             FeatureLabel(broadcastState, broadcastPage, 22, 57, 536, 40);
@@ -197,7 +197,7 @@ namespace GarnoRa {
             }
             if (matchesPage != null) {
                 matchesPage.Visible = index == 5;
-                if (index == 5) OpenMatches();
+                if (index == 5) ShowMatchesPage();
             }
             for (int i = 0; i < featureTabs.Length; i++) featureTabs[i].ForeColor = i == index ? Theme.Red : Theme.Ink;
             ApplyFeatureAccess();

@@ -198,7 +198,7 @@ namespace GarnoRa
 
     internal static partial class MatchReportsTests
     {
-        internal const string Steam = "76561199204533147";
+        internal const string Steam = "76561198000000001";
         internal const string Id = "aabbccddaabbccddaabbccddaabbccdd";
 
         static void Require(bool condition, string message) { if (!condition) throw new Exception("Match reports: " + message); }

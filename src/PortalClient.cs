@@ -441,6 +441,14 @@ namespace GarnoRa
             return EventPacket.Parse(Send(EventPath(false, cursor), null, cancellation));
         }
 
+        // What a connection probe may meet and report: cancellation, API, identity, transport,
+        // timeout and data faults. Anything else is a fault in the program and must surface.
+        internal static bool IsRecoverable(Exception error)
+        {
+            return error is OperationCanceledException || error is ApiException || error is IdentityException
+                || error is WebException || error is IOException || error is TimeoutException || error is FormatException;
+        }
+
         // Times one authenticated account request as a transport baseline.
         internal double MeasureConnection(CancellationToken cancellation)
         {

@@ -155,6 +155,8 @@ namespace GarnoRa
             {
                 overlay.Present(fresh, batch.Demo, positionRight.Checked, SelectedScreen());
             }
+            effects.Present(batch, SelectedScreen());
+            sound.Play(batch, volume.Value);
             // Demo batches only drive the preview. They never enter the lists, fetch profiles or
             // enable copying.
             if (batch.Demo)
@@ -292,9 +294,9 @@ namespace GarnoRa
             try
             {
                 await SendHornAsync();
-                toast.Show("暂停信息卡已发送给管理员。", MessageBoxIcon.Information);
+                State("暂停信息卡已发送给管理员。", false);
             }
-            catch (Exception) { failBox.Show("暂停信息卡已关闭，请到“联系管理”确认是否已通知管理。", MessageBoxIcon.Warning); }
+            catch (Exception) { State("暂停信息卡已关闭，请到“联系管理”确认是否已通知管理。", true); }
         }
         protected override void OnHandleDestroyed(EventArgs e)
         {
@@ -327,20 +329,17 @@ namespace GarnoRa
             UpdateSessionView(false);
             profiles.Dispose();
             overlay.Dispose();
+            effects.Dispose();
+            sound.Dispose();
             displayMenu.Dispose();
         }
-        protected override async void OnFormClosing(FormClosingEventArgs e)
+        protected override void OnFormClosing(FormClosingEventArgs e)
         {
             if (workspaceOpened)
             {
                 // The first close is cancelled so the session can end. Shutdown then clears
                 // workspaceOpened, so the repeated Close passes through to the base handler.
-                e.Cancel = true;
-                LogoutResult logout = await portal.EndSessionAsync().ConfigureAwait(true);
-                shutdownLogoutStarted = true;
-                if (logout.Status == "unreleased" || logout.Status == "failed") { failBox.Show(logout.Message, MessageBoxIcon.Warning); }
-                Shutdown();
-                Close();
+                OnShutdownClosing(this, e);
                 return;
             }
             Shutdown();
