@@ -15,7 +15,7 @@ namespace GarnoRa
         /// Run clears this first, so each run reports only its own passes.
         /// </summary>
         private static readonly List<string> results = new List<string>();
-        private const string Steam = "76561199204533147";
+        private const string Steam = "76561198000000001";
         private static void Check(bool value, string message) { if (!value) throw new Exception(message); }
         private static void Throws<TException>(Action action) where TException : Exception
         {
