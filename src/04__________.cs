@@ -413,7 +413,7 @@ namespace GarnoRa
         }
         private static string Fetch(CancellationToken cancellation)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ManifestUrl);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(AppInfo.Site(ManifestUrl));
             HttpSafety.Configure(request); request.Method = "GET";
             using (RequestDeadline deadline = new RequestDeadline(cancellation, request.Abort, 10000))
             {

@@ -116,7 +116,11 @@ namespace GarnoRa {
 		internal const int ManifestLimit = 32 * 1024, ArchiveLimit = 25 * 1024 * 1024, ExpandedLimit = 40 * 1024 * 1024;
 		internal static readonly string[] AllowedFiles = { "VelvaVio.exe", "VelvaVio.exe.config", "README.txt", "OFL.txt" };
 		internal string VersionText, ArchiveName, ArchiveHash, SignedText; internal string[] Notes; internal long ArchiveSize; internal Version Version; internal Dictionary<string, UpdateFile> Files;
-		internal Uri DownloadUri { get { return new Uri("https://assistant-site.example/assets/downloads/" + ArchiveName); } }
+		/// <summary>
+		/// Passed through AppInfo.Site here, so the download request and the updater's ResponseUri
+		/// comparison both see the same address.
+		/// </summary>
+		internal Uri DownloadUri { get { return new Uri(AppInfo.Site("https://assistant-site.example/assets/downloads/" + ArchiveName)); } }
 		/// <summary>
 		/// Compared against the fixed 1.7.0, the same text Export reports.
 		/// </summary>

@@ -486,7 +486,7 @@ namespace GarnoRa
             // Snapshot taken once. Every packet is checked against it and against its Steam ID.
             SessionState current = Current(true);
             var request = (HttpWebRequest)WebRequest.Create(
-                Origin + EventPath(true, cursor));
+                AppInfo.Site(Origin + EventPath(true, cursor)));
             HttpSafety.Configure(request);
             request.CookieContainer = current.Cookies;
             request.Method = "GET";
@@ -634,7 +634,7 @@ namespace GarnoRa
                 throw new InvalidOperationException("非法接口地址。");
             if (testTransport != null) return testTransport(path, body, cancellation);
 
-            var request = (HttpWebRequest)WebRequest.Create(Origin + path);
+            var request = (HttpWebRequest)WebRequest.Create(AppInfo.Site(Origin + path));
             HttpSafety.Configure(request);
             request.CookieContainer = current.Cookies;
             request.Method = body == null ? "GET" : "POST";
@@ -643,7 +643,8 @@ namespace GarnoRa
             {
                 request.ContentType = "application/json; charset=utf-8";
                 // Only POSTs carry Origin and CSRF. A missing token is sent as an empty header.
-                request.Headers["Origin"] = Origin;
+                // Site(Origin) keeps Origin as written when unset; otherwise it ends in "/".
+                request.Headers["Origin"] = AppInfo.Site(Origin).TrimEnd('/');
                 request.Headers["X-CSRF-Token"] = current.Csrf ?? "";
             }
             using (var deadline = new RequestDeadline(cancellation, request.Abort, 10000))
