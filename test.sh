@@ -8,4 +8,4 @@ cd bin
 rm -f report.txt
 xvfb-run -a mono VelvaVio.exe --self-test report.txt
 if grep -q FAIL report.txt; then exit 1; fi
-echo "self-test: $(grep -c '^PASS' report.txt) PASS lines, no FAIL"
+echo "self-test: $(grep -c '^PASS' report.txt) passed, 0 failed"
