@@ -211,14 +211,9 @@ namespace GarnoRa
             {
                 if (disposed) { return; }
                 disposed = true;
-                generation++;
-                waiting.Clear();
-                callbacks.Clear();
-                cache.Clear();
-                cacheOrder.Clear();
-                if (activeCancellation != null) { activeCancellation.Cancel(); activeCancellation = null; }
                 Monitor.PulseAll(gate);
             }
+            Reset();
         }
     }
 }
