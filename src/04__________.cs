@@ -273,7 +273,7 @@ namespace GarnoRa
         {
             using (Pen pen = new Pen(color, Math.Max(.5f, width))) { pen.StartCap = LineCap.Round; pen.EndCap = LineCap.Round; graphics.DrawLine(pen, from, to); }
         }
-        private sealed class EffectWindow : Form
+        private sealed class EffectWindow : ClickThroughWindow
         {
             /// <summary>
             /// Nothing drawn may use exactly this color, or it would turn transparent.
@@ -289,26 +289,6 @@ namespace GarnoRa
                 BackColor = Key; TransparencyKey = Key; DoubleBuffered = true;
                 SetStyle(ControlStyles.Selectable, false);
             }
-            protected override bool ShowWithoutActivation { get { return true; } }
-            protected override CreateParams CreateParams
-            {
-                get
-                {
-                    CreateParams createParams = base.CreateParams;
-                    // No-activate, tool window, click-through, layered.
-                    createParams.ExStyle |= 0x08000000 | 0x00000080 | 0x00000020 | 0x00080000;
-                    return createParams;
-                }
-            }
-            protected override void WndProc(ref Message message)
-            {
-                const int WM_MOUSEACTIVATE = 0x0021, WM_NCHITTEST = 0x0084;
-                // HTTRANSPARENT (-1) passes mouse input to the window underneath.
-                if (message.Msg == WM_NCHITTEST) { message.Result = new IntPtr(-1); return; }
-                // MA_NOACTIVATE (3), so a click never takes focus.
-                if (message.Msg == WM_MOUSEACTIVATE) { message.Result = new IntPtr(3); return; }
-                base.WndProc(ref message);
-            }
             protected override void OnPaint(PaintEventArgs e)
             {
                 // Filling with the key first erases the previous frame.
@@ -316,6 +296,34 @@ namespace GarnoRa
                 if (owner.disposed || owner.Expired()) return;
                 DrawEffectCore(e.Graphics, ClientRectangle, owner.active, owner.animation.Elapsed.TotalMilliseconds / owner.duration, owner.reducedMotion, true);
             }
+        }
+    }
+
+    /// <summary>
+    /// A window shown over the game: never activated, by showing or by a click, and transparent
+    /// to the mouse. The kill effect and the info cards use it.
+    /// </summary>
+    internal class ClickThroughWindow : Form
+    {
+        protected override bool ShowWithoutActivation { get { return true; } }
+        protected override CreateParams CreateParams
+        {
+            get
+            {
+                CreateParams createParams = base.CreateParams;
+                // No-activate, tool window, click-through, layered.
+                createParams.ExStyle |= 0x08000000 | 0x00000080 | 0x00000020 | 0x00080000;
+                return createParams;
+            }
+        }
+        protected override void WndProc(ref Message message)
+        {
+            const int WM_MOUSEACTIVATE = 0x0021, WM_NCHITTEST = 0x0084;
+            // HTTRANSPARENT (-1) passes mouse input to the window underneath.
+            if (message.Msg == WM_NCHITTEST) { message.Result = new IntPtr(-1); return; }
+            // MA_NOACTIVATE (3), so a click never takes focus.
+            if (message.Msg == WM_MOUSEACTIVATE) { message.Result = new IntPtr(3); return; }
+            base.WndProc(ref message);
         }
     }
 

@@ -264,7 +264,6 @@ namespace GarnoRa
         /// Only the first opening, before any baseline exists, counts as an explicit refresh that
         /// clears an earlier failure.
         /// </summary>
-        private async void OpenMatches() { await RefreshMatchesAsync(!matchHasBaseline); }
         private void ClearMatchDetail()
         {
             matchTitle.Text = "选择一局查看详情"; matchTime.Text = matchOutcome.Text = matchMetrics.Text = matchPoints.Text = matchWeapons.Text = matchCoverage.Text = "";

@@ -165,7 +165,7 @@ namespace GarnoRa
         /// The EffectWindow pattern: borderless, top-most, out of the taskbar, shown without
         /// activation, never activated by a click and transparent to the mouse.
         /// </summary>
-        private sealed class CardWindow : Form
+        private sealed class CardWindow : ClickThroughWindow
         {
             internal readonly string Key;
             internal readonly OpponentCard Card = new OpponentCard();
@@ -184,26 +184,6 @@ namespace GarnoRa
                 SetStyle(ControlStyles.Selectable, false);
                 Card.Dock = DockStyle.Fill;
                 Controls.Add(Card);
-            }
-            protected override bool ShowWithoutActivation { get { return true; } }
-            protected override CreateParams CreateParams
-            {
-                get
-                {
-                    CreateParams createParams = base.CreateParams;
-                    // No-activate, tool window, click-through, layered.
-                    createParams.ExStyle |= 0x08000000 | 0x00000080 | 0x00000020 | 0x00080000;
-                    return createParams;
-                }
-            }
-            protected override void WndProc(ref Message message)
-            {
-                const int WM_MOUSEACTIVATE = 0x0021, WM_NCHITTEST = 0x0084;
-                // HTTRANSPARENT (-1) passes mouse input to the window underneath.
-                if (message.Msg == WM_NCHITTEST) { message.Result = new IntPtr(-1); return; }
-                // MA_NOACTIVATE (3), so a click never takes focus.
-                if (message.Msg == WM_MOUSEACTIVATE) { message.Result = new IntPtr(3); return; }
-                base.WndProc(ref message);
             }
         }
     }
