@@ -11,7 +11,7 @@ SITE=$!
 trap 'kill $SITE 2>/dev/null' EXIT
 sleep 1
 export VELVAVIO_SITE_ORIGIN=http://127.0.0.1:$PORT
-# Mono's thread pool starts with one worker per core; its SoundPlayer holds one while a cue
-# plays, which on a 2-core machine stalls the event stream and the site requests behind it.
-export MONO_THREADS_PER_CPU=${MONO_THREADS_PER_CPU:-8}
+# Without a sound card Mono's SoundPlayer never returns: stubs/alsa.conf gives ALSA a default
+# device that takes the sound and discards it.
+export ALSA_CONFIG_PATH=/usr/share/alsa/alsa.conf:$(pwd)/stubs/alsa.conf
 if [ -n "$DISPLAY" ]; then mono bin/VelvaVio.exe; else xvfb-run -a -s "-screen 0 1280x1024x24" mono bin/VelvaVio.exe; fi
