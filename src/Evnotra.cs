@@ -52,7 +52,8 @@ namespace GarnoRa
                     MainForm.VerifyLoginLayoutRegression();
                     MainForm.VerifyDiagnosticUiRegression();
                     MainForm.VerifyMatchUiRegression();
-                    report += "\r\nPASS: screen effects bitmap/geometry checks\r\nPASS: 30 transparent display-menu open/select/close cycles, combat lists, selected-ID copy target, death preview, privacy reset\r\nPASS: dogtag tabs, pending horn no-resend, feature denial keeps account, feature privacy reset\r\nPASS: compact login gate, menu relocation, expired identity privacy reset, stale UI callbacks, immediate logout detach\r\nPASS: match page login gate, quiet new-report marker, incomplete metrics, combat coexistence and logout/stale response privacy\r\n";
+                    MainForm.VerifyPreferenceRegression();
+                    report += "\r\nPASS: screen effects bitmap/geometry checks\r\nPASS: 30 transparent display-menu open/select/close cycles, combat lists, selected-ID copy target, death preview, privacy reset\r\nPASS: dogtag tabs, pending horn no-resend, feature denial keeps account, feature privacy reset\r\nPASS: compact login gate, menu relocation, expired identity privacy reset, stale UI callbacks, immediate logout detach\r\nPASS: match page login gate, quiet new-report marker, incomplete metrics, combat coexistence and logout/stale response privacy\r\nPASS: mute preference click saves, version conflict re-reads the server, next click saves\r\n";
                     if (args.Length > 1)
                     {
                         File.WriteAllText(args[1], report, Encoding.UTF8);

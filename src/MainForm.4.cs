@@ -62,7 +62,7 @@ namespace GarnoRa {
 
       BuildSessionViews();
       var assistant = workspaceView;
-      mutePersonal.CheckedChanged += async (o, z) => await ChangePreferencesAsync();
+      mutePersonal.CheckedChanged += OnPreferenceChanged;
       retryPreferences.Click += async (o, z) => await LoadPreferencesAsync();
       BuildFeaturePages(assistant);
       var combat = CardAt(0, 0, 582, 176); combatPage.Controls.Add(combat);

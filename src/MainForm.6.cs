@@ -65,7 +65,7 @@ namespace GarnoRa
         {
             // Changes made while preferences are being applied are not saved back.
             if (applyingPreferences) return;
-            await ChangePreferencesAsync();
+            await SavePreferenceAsync();
         }
 
         private async void OnPreferencesRequested(object sender, EventArgs e)

@@ -128,6 +128,39 @@ namespace GarnoRa {
                 }
             }
         }
+        /// <summary>
+        /// A click on the mute checkbox saves with the last known version. A 409 re-reads the
+        /// server's value and version, so the next click saves.
+        /// </summary>
+        internal static void VerifyPreferenceRegression() {
+            bool serverMuted = false; int serverVersion = 3, posts = 0;
+            var client = new PortalClient((path, body, token) => {
+                if (path == "/api/session") return "{\"csrf_token\":\"offline\"}";
+                if (path == PortalClient.LoginPath) return Json.Serializer.Serialize(SelfTests.AssistantSession());
+                if (path == PortalClient.AccountPath) return SelfTests.AccountJson();
+                if (path != "/api/account/notification-preferences") throw new OperationCanceledException();
+                if (body != null) {
+                    posts++;
+                    var sent = Json.Serializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(body);
+                    if ((int)sent["expected_version"] != serverVersion) throw new ApiException(409, "设置已被修改。", "version_conflict");
+                    serverMuted = (bool)sent["muted"]; serverVersion++;
+                }
+                return Json.Serializer.Serialize(new { steam_id = MatchReportsTests.Steam, muted = serverMuted, version = serverVersion, verification_messages_exempt = true });
+            });
+            client.Login("fixture", "offline", CancellationToken.None);
+            using (var form = new MainForm(true, client)) {
+                IntPtr force = form.Handle;
+                form.workspaceOpened = true;
+                form.ApplyPreferences(new NotificationPreferences { SteamId = MatchReportsTests.Steam, Muted = false, Version = 1 });
+                for (int click = 0; click < 2; click++) {
+                    form.mutePersonal.Checked = true;
+                    var deadline = DateTime.UtcNow.AddSeconds(4);
+                    while (form.preferenceBusy && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(5); }
+                    if (click == 0 && (posts != 1 || form.mutePersonal.Checked || form.preferences.Version != 3 || form.preferenceStatus.Text != "设置已被修改，已读取最新状态。")) throw new Exception("提示设置冲突未读取最新状态");
+                }
+                if (posts != 2 || !serverMuted || !form.mutePersonal.Checked || form.preferenceStatus.Text != "已屏蔽，验证码仍保留。") throw new Exception("冲突后提示设置未能保存");
+            }
+        }
         async Task SignOutAsync() {
             if (busy || signingOut || closing) return;
             // Flags are set before anything is cancelled so that re-entrant calls stop at the
