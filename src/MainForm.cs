@@ -368,7 +368,7 @@ namespace GarnoRa {
                 if (!FeatureSessionCurrent(epoch, steam)) return;
                 PopulateDogtag(value, editors);
             } catch (Exception error) {
-                if (FeatureAuthError(error)) return;
+                if (!FeatureSessionCurrent(epoch, steam) || FeatureAuthError(error)) return;
                 hornResult.Text = broadcastResult.Text = profileResult.Text = "暂时无法读取狗牌。已填写内容不会丢失。";
             } finally { EndFeature(epoch); }
         }
@@ -475,6 +475,19 @@ namespace GarnoRa {
                 // session.
                 form.profileSignature.Text = "离线签名"; form.ResetFeatures(); form.portal.Clear(); form.ApplyFeatureAccess();
                 if (form.hornPendingId != null || form.hornText.Text.Length > 0 || form.profileSignature.Text.Length > 0 || form.dogtag != null || form.hornSend.Enabled) throw new Exception("功能页未清除私有数据");
+            }
+            // A sign-out reset cancels a dogtag load that is still waiting; the cancelled load
+            // must not write its error into the pages the reset cleared.
+            PortalClient waiting = new PortalClient(delegate(string path, string body, CancellationToken token) {
+                if (path == PortalClient.DogtagPath) { token.WaitHandle.WaitOne(4000); token.ThrowIfCancellationRequested(); }
+                return path == "/api/session" ? "{\"csrf_token\":\"offline\"}" : path == PortalClient.LoginPath ? Json.Serializer.Serialize(SelfTests.AssistantSession("assistant", "76561198000000001")) : SelfTests.AccountJson("assistant", "76561198000000001", 4, 4, true, true, false);
+            });
+            waiting.Login("offline-preview", "offline-password", CancellationToken.None);
+            using (MainForm form = new MainForm(true, waiting)) { IntPtr handle = form.Handle; _ = handle;
+                form.workspaceOpened = true;
+                Task load = form.LoadDogtagAsync(false);
+                form.ResetFeatures(); FinishOffline(load);
+                if (form.hornResult.Text.Length > 0 || form.broadcastResult.Text.Length > 0) throw new Exception("退出后旧的狗牌读取写入了提示");
             }
         }
 

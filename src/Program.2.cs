@@ -375,17 +375,21 @@ namespace GarnoRa {
     					throw new UpdateException("更新进程标识不正确。");
     				}
     				try {
-    					// GetProcessById throws ArgumentException when no process has that id. The
-    					// catch below then treats the helper's parent as already gone.
+    					// GetProcessById throws ArgumentException when no process has that id, and the
+    					// process reads throw InvalidOperationException once it has exited. The catches
+    					// below then treat the helper's parent as already gone; so does another start
+    					// time, which means the id now belongs to another process.
     					using (System.Diagnostics.Process parent = System.Diagnostics.Process.GetProcessById(parentPid)) {
-    					if (parent.StartTime.ToUniversalTime().Ticks != parentStarted || !string.Equals(parent.MainModule.FileName, System.IO.Path.Combine(installation, "VelvaVio.exe"), System.StringComparison.OrdinalIgnoreCase)) {
+    					bool sameProcess = parent.StartTime.ToUniversalTime().Ticks == parentStarted;
+    					if (sameProcess && !string.Equals(parent.MainModule.FileName, System.IO.Path.Combine(installation, "VelvaVio.exe"), System.StringComparison.OrdinalIgnoreCase)) {
     						throw new UpdateException("等待退出的助手进程不正确。");
     					}
-    					if (!parent.WaitForExit(60000)) {
+    					if (sameProcess && !parent.WaitForExit(60000)) {
     						throw new UpdateException("助手尚未退出，未开始更新。");
     					}
     					}
     				} catch (System.ArgumentException) {
+    				} catch (System.InvalidOperationException) {
     				}
     				// Installation and candidate are checked again after the wait, because files
     				// may have changed while the parent was still running.
