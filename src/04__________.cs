@@ -213,14 +213,14 @@ namespace GarnoRa
                 using (GraphicsPath hole = new GraphicsPath())
                 {
                     hole.AddEllipse(cx - 11f * scale, cy - 11f * scale, 22f * scale, 22f * scale);
-                    using (Region r = new Region(hole)) graphics.ExcludeClip(r);
+                    using (Region region = new Region(hole)) graphics.ExcludeClip(region);
                 }
                 // On the color-key window, anti-aliased edges would blend with the magenta key and
                 // leave unkeyed fringes. Alpha stays 255 because that window fades through Opacity
                 // instead.
                 graphics.SmoothingMode = colorKeySurface ? SmoothingMode.None : SmoothingMode.AntiAlias;
-                int a = colorKeySurface ? 255 : (int)Math.Round(255d * Fade(progress));
-                Color ink = Color.FromArgb(a, 38, 33, 29), paper = Color.FromArgb(a, 244, 235, 214), red = Color.FromArgb(a, 183, 44, 39);
+                int alpha = colorKeySurface ? 255 : (int)Math.Round(255d * Fade(progress));
+                Color ink = Color.FromArgb(alpha, 38, 33, 29), paper = Color.FromArgb(alpha, 244, 235, 214), red = Color.FromArgb(alpha, 183, 44, 39);
                 bool streak = batch.Count >= 2;
                 // Cubic ease-out that moves shapes up to 4 units outward. In reduced motion they
                 // stay put.
@@ -248,11 +248,11 @@ namespace GarnoRa
                 }
                 if (streak)
                 {
-                    float rw = (49f + travel) * scale;
+                    float arcRadius = (49f + travel) * scale;
                     using (Pen outerArc = new Pen(ink, 4.4f * scale))
                     using (Pen innerArc = new Pen(batch.Headshot ? red : paper, 2.6f * scale))
                     {
-                        for (int index = 0; index < 4; index++) { graphics.DrawArc(outerArc, cx - rw, cy - rw, rw * 2f, rw * 2f, index * 90 + 17f, 56f); graphics.DrawArc(innerArc, cx - rw, cy - rw, rw * 2f, rw * 2f, index * 90 + 17f, 56f); }
+                        for (int index = 0; index < 4; index++) { graphics.DrawArc(outerArc, cx - arcRadius, cy - arcRadius, arcRadius * 2f, arcRadius * 2f, index * 90 + 17f, 56f); graphics.DrawArc(innerArc, cx - arcRadius, cy - arcRadius, arcRadius * 2f, arcRadius * 2f, index * 90 + 17f, 56f); }
                     }
                     // At most three marks, 10 units apart and centered under the middle.
                     int paws = Math.Min(3, batch.Count);
@@ -344,12 +344,10 @@ namespace GarnoRa
             // read limit in Fetch.
             if (text == null || new UTF8Encoding(false, true).GetByteCount(text) > 16384) throw new FormatException("版本信息超出限制。");
             Dictionary<string, object> manifest = Json.Parse(text);
-            // These identity values repeat the ReleaseVerifier constants, so both must change
-            // together.
             if (Json.Number(manifest, "schema_version") != 1
                 || Json.Text(manifest, "product", 64, true) != ReleaseVerifier.Product
-                || Json.Text(manifest, "creator", 64, true) != "MiteRio"
-                || Json.Text(manifest, "version", 32, true) != "1.7.0")
+                || Json.Text(manifest, "creator", 64, true) != ReleaseVerifier.Creator
+                || Json.Text(manifest, "version", 32, true) != ReleaseVerifier.Version)
                 throw new ReleaseVerificationException("当前版本与官方版本不一致，请从官网重新下载田园助手。");
             return new ReleaseManifest { ExeHash = Hash(manifest, "exe_sha256"), ConfigHash = Hash(manifest, "config_sha256"), ZipHash = Hash(manifest, "zip_sha256") };
         }
@@ -369,7 +367,7 @@ namespace GarnoRa
 
     internal static class ReleaseVerifier
     {
-        internal const string Product = AppInfo.Product, Creator = "MiteRio", Version = "1.7.0";
+        internal const string Product = AppInfo.Product, Creator = "MiteRio", Version = AppInfo.Version;
         internal const string ManifestUrl = AppInfo.ReleaseManifestUrl;
         private const int ExeLimit = 26214400, ConfigLimit = 65536;
         public static void VerifyCurrentInstallation(CancellationToken cancellation)
@@ -377,9 +375,9 @@ namespace GarnoRa
             cancellation.ThrowIfCancellationRequested();
             try
             {
-                string assembly = Assembly.GetExecutingAssembly().Location;
-                using (FileStream exe = File.Open(assembly, FileMode.Open, FileAccess.Read, FileShare.Read))
-                using (FileStream cfg = File.Open(assembly + ".config", FileMode.Open, FileAccess.Read, FileShare.Read))
+                string assemblyPath = Assembly.GetExecutingAssembly().Location;
+                using (FileStream exe = File.Open(assemblyPath, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (FileStream cfg = File.Open(assemblyPath + ".config", FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     // Both files stay open with FileShare.Read until the comparison finishes, so
                     // other processes cannot write them in between.

@@ -129,13 +129,13 @@ namespace GarnoRa {
 			switch (code) { case "connecting": return "连接中"; case "streaming": return "实时推送"; case "polling": return "备用连接"; case "reconnecting": return "自动重连中"; case "authentication": return "需要重新登录"; default: return "未监听"; }
 		}
 		internal string Export(bool overlayEnabled) {
-			var data = Snapshot(overlayEnabled);
+			var snapshot = Snapshot(overlayEnabled);
 			var export = new {
-				schema_version = 1, product = "VelvaVio", version = "1.7.0", exported_at_utc = Iso(utc()), connection_state = data.State, last_frame_at_utc = Iso(data.LastFrameUtc),
-				last_combat_at_utc = Iso(data.LastCombatUtc), request_roundtrip_ms = data.RequestMilliseconds, request_measured_at_utc = Iso(data.LastProbeUtc),
-				request_failure_code = data.ProbeFailure, service_event_wait_ms = data.EventWaitMilliseconds, game_to_screen_latency_ms = (double?)null,
-				information_card_enabled = data.OverlayEnabled, counters = new { frames = data.Frames, combat_events = data.CombatEvents, expired_events = data.ExpiredEvents, cursor_resets = data.Resets, normal_rotations = data.Rotations, disconnects = data.Failures },
-				disconnect_history = data.Disconnects.Select(item => new { at_utc = Iso(item.AtUtc), reason_code = item.Code }).ToArray(),
+				schema_version = 1, product = AppInfo.Product, version = AppInfo.Version, exported_at_utc = Iso(utc()), connection_state = snapshot.State, last_frame_at_utc = Iso(snapshot.LastFrameUtc),
+				last_combat_at_utc = Iso(snapshot.LastCombatUtc), request_roundtrip_ms = snapshot.RequestMilliseconds, request_measured_at_utc = Iso(snapshot.LastProbeUtc),
+				request_failure_code = snapshot.ProbeFailure, service_event_wait_ms = snapshot.EventWaitMilliseconds, game_to_screen_latency_ms = (double?)null,
+				information_card_enabled = snapshot.OverlayEnabled, counters = new { frames = snapshot.Frames, combat_events = snapshot.CombatEvents, expired_events = snapshot.ExpiredEvents, cursor_resets = snapshot.Resets, normal_rotations = snapshot.Rotations, disconnects = snapshot.Failures },
+				disconnect_history = snapshot.Disconnects.Select(item => new { at_utc = Iso(item.AtUtc), reason_code = item.Code }).ToArray(),
 				measurement_scope = new { request_roundtrip = "Authenticated read-only account request; includes DNS/TLS if needed, transport and server processing.", service_event_wait = "Server response timestamp minus event ingestion timestamp. Excludes game/Nightwatch upstream and client transport. Different server clocks may affect it.", game_to_screen = "Unavailable: no trustworthy game occurrence timestamp in this protocol." }
 			};
 			return Json.Serializer.Serialize(export);

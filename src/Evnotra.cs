@@ -78,8 +78,6 @@ namespace GarnoRa
                     }
                     return 0;
                 }
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
-                ServicePointManager.CheckCertificateRevocationList = true;
                 if (args.Length > 0 && args[0] == "--verify-release")
                 {
                     ReleaseVerifier.VerifyCurrentInstallation(CancellationToken.None);
@@ -431,11 +429,11 @@ namespace GarnoRa
             base.OnPaint(e);
             Graphics graphics = e.Graphics;
             graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
-            // Layout scales from a 952-pixel design width: at Width 476, s = 0.5, so the image
+            // Layout scales from a 952-pixel design width: at Width 476, scale = 0.5, so the image
             // starts at x 280 and is 195 wide. The y of -100 hides the top 100 of its 260-pixel
             // height.
-            float s = Width / 952f;
-            Rectangle target = new Rectangle((int)(560 * s), -100, (int)(390 * s), 260);
+            float scale = Width / 952f;
+            Rectangle target = new Rectangle((int)(560 * scale), -100, (int)(390 * scale), 260);
             using (ImageAttributes attributes = new ImageAttributes())
             {
                 ColorMatrix matrix = new ColorMatrix();
@@ -444,7 +442,7 @@ namespace GarnoRa
                 attributes.SetColorMatrix(matrix);
                 graphics.DrawImage(Theme.Battlefield, target, 0, 0, Theme.Battlefield.Width, Theme.Battlefield.Height, GraphicsUnit.Pixel, attributes);
             }
-            Rectangle fade = new Rectangle((int)(560 * s), 0, (int)(160 * s), Height);
+            Rectangle fade = new Rectangle((int)(560 * scale), 0, (int)(160 * scale), Height);
             // Fades from opaque background on the left to transparent, blending away the image's
             // left edge.
             using (LinearGradientBrush brush = new LinearGradientBrush(fade, Theme.Background, Color.FromArgb(0, Theme.Background), 0f))

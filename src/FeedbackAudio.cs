@@ -8,7 +8,7 @@ namespace GarnoRa
     /// Owns the wave stream and the player. Dispose releases the stream even if disposing the
     /// player throws.
     /// </summary>
-    internal sealed class FeedbackAudio : IFeedbackAudio, IDisposable
+    internal sealed class FeedbackAudio : IFeedbackAudio
     {
         private readonly MemoryStream stream;
         private readonly SoundPlayer player;

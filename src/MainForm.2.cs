@@ -1,10 +1,8 @@
 using System;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -85,7 +83,7 @@ namespace GarnoRa
             workspaceView.Visible = workspace; loginView.Visible = !workspace && !closing;
             if (closing) return;
             // Enter submits only on the login view.
-            AcceptButton = workspace ? null : (IButtonControl)login;
+            AcceptButton = workspace ? null : login;
             if (displayedWorkspace == workspace && !forceSize) return;
             displayedWorkspace = workspace;
             SuspendLayout(); sessionPage.SuspendLayout();
@@ -195,11 +193,10 @@ namespace GarnoRa
                 FinishOffline(regression.LoginAsync());
                 if (regression.displayedWorkspace != false || regression.portal.Authenticated || regression.password.Text.Length != 0 || regression.loginStatus.Text != "账号或密码错误。" || !regression.login.Enabled) throw new Exception("登录失败没有安全返回小登录窗");
             }
-            Func<string, string, CancellationToken, string> delayedIdentity = null;
             using (ManualResetEvent entered = new ManualResetEvent(false))
             using (ManualResetEvent release = new ManualResetEvent(false))
             {
-                if (delayedIdentity == null) delayedIdentity = delegate(string path, string body, CancellationToken token)
+                Func<string, string, CancellationToken, string> delayedIdentity = delegate(string path, string body, CancellationToken token)
                 {
                     if (path == "/api/session") return "{\"csrf_token\":\"offline\"}";
                     // The login call blocks until released, for at most 3 s, so the form can be
@@ -338,11 +335,11 @@ namespace GarnoRa
             matchesState.Text = value.Matches.Length == 0
                  ? (value.SourceStatus == "unavailable" ? "战报来源暂不可用，请稍后刷新。" : "暂无个人赛后战报；完成对局后自动更新。")
                  : "最近 " + value.Matches.Length + " 局" + (value.HasMore ? " / 共 " + value.Total + " 局" : "") + "  ·  每分钟自动更新" + (value.SourceStatus == "unavailable" ? "  ·  同步暂不可用" : "");
-            PersonalMatch selectedFeedback = matchList.SelectedItem as PersonalMatch;
-            if (selectedFeedback == null) { ClearMatchDetail(); return; }
+            PersonalMatch selectedMatch = matchList.SelectedItem as PersonalMatch;
+            if (selectedMatch == null) { ClearMatchDetail(); return; }
             // The scroll position is kept so a background refresh does not jump the detail view
             // back to the top.
-            ShowMatchDetail(selectedFeedback, false);
+            ShowMatchDetail(selectedMatch, false);
         }
     }
 }

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using Timer = System.Windows.Forms.Timer;
 
 namespace GarnoRa {
@@ -61,10 +59,9 @@ namespace GarnoRa {
       Font = Theme.Font(9f); AutoScaleDimensions = new SizeF(96, 96); AutoScaleMode = AutoScaleMode.Dpi; StartPosition = FormStartPosition.CenterScreen;
 
       BuildSessionViews();
-      var assistant = workspaceView;
       mutePersonal.CheckedChanged += OnPreferenceChanged;
-      retryPreferences.Click += async (o, z) => await LoadPreferencesAsync();
-      BuildFeaturePages(assistant);
+      retryPreferences.Click += async (sender, e) => await LoadPreferencesAsync();
+      BuildFeaturePages(workspaceView);
       var combat = CardAt(0, 0, 582, 176); combatPage.Controls.Add(combat);
       combat.Controls.Add(HeadingAt("战斗信息", 20, 12, 210, 34, 23, Theme.Ink));
       overlayEnabled.Text = "显示信息卡"; overlayEnabled.Checked = true; overlayEnabled.SetBounds(23, 70, 130, 27);
@@ -74,9 +71,9 @@ namespace GarnoRa {
       combat.Controls.Add(positionCenter); combat.Controls.Add(positionRight);
       overlayEnabled.TabIndex = 0; positionCenter.TabIndex = 1; positionRight.TabIndex = 2;
       ButtonAt(displayChoice, "", 345, 67, 214, 31, false); displayChoice.Font = Theme.Font(9f); displayChoice.AccessibleName = "信息卡显示器"; displayChoice.TabIndex = 3; combat.Controls.Add(displayChoice);
-      SelectedScreen(); displayChoice.Click += (o, z) => ChooseDisplay();
-      var demo = new Button(); ButtonAt(demo, "击杀预览", 346, 15, 103, 31, false); demo.Font = Theme.Font(9f); demo.Click += (o, z) => Demo(1); combat.Controls.Add(demo);
-      var hurt = new Button(); ButtonAt(hurt, "死亡预览", 457, 15, 103, 31, false); hurt.Font = Theme.Font(9f); hurt.Click += (o, z) => Demo(3); combat.Controls.Add(hurt);
+      SelectedScreen(); displayChoice.Click += (sender, e) => ChooseDisplay();
+      var killPreview = new Button(); ButtonAt(killPreview, "击杀预览", 346, 15, 103, 31, false); killPreview.Font = Theme.Font(9f); killPreview.Click += (sender, e) => Demo(1); combat.Controls.Add(killPreview);
+      var deathPreview = new Button(); ButtonAt(deathPreview, "死亡预览", 457, 15, 103, 31, false); deathPreview.Font = Theme.Font(9f); deathPreview.Click += (sender, e) => Demo(3); combat.Controls.Add(deathPreview);
       mutePersonal.Text = "屏蔽机器人个人提示"; mutePersonal.SetBounds(23, 110, 284, 26); mutePersonal.FlatStyle = FlatStyle.Flat;
       mutePersonal.AccessibleName = "屏蔽机器人个人提示，验证码保留"; combat.Controls.Add(mutePersonal);
       combat.Controls.Add(LabelAt("音量", 312, 110, 33, 22, 9f, Theme.Muted)); volume.SetBounds(345, 106, 214, 24); combat.Controls.Add(volume);
@@ -88,27 +85,27 @@ namespace GarnoRa {
       ButtonAt(killTab, "击杀", 19, 8, 97, 29, false);
       ButtonAt(deathTab, "被击杀", 124, 8, 107, 29, false);
       records.Controls.Add(killTab); records.Controls.Add(deathTab);
-      killTab.Click += (o, z) => ShowHistory(false); deathTab.Click += (o, z) => ShowHistory(true);
+      killTab.Click += (sender, e) => ShowHistory(false); deathTab.Click += (sender, e) => ShowHistory(true);
       ButtonAt(copyId, "复制 ID", 454, 8, 107, 29, false); copyId.Font = Theme.Font(9f); copyId.Enabled = false; records.Controls.Add(copyId);
       history.SetBounds(19, 44, 542, 96); history.Font = Theme.Font(10f); history.BackColor = Theme.Card; history.ForeColor = Theme.Ink;
       history.BorderStyle = BorderStyle.None; history.IntegralHeight = false; history.AccessibleName = "最近击杀玩家"; records.Controls.Add(history);
       deathHistory.SetBounds(19, 44, 542, 96); deathHistory.Font = Theme.Font(10f); deathHistory.BackColor = Theme.Card; deathHistory.ForeColor = Theme.Ink;
       deathHistory.BorderStyle = BorderStyle.None; deathHistory.IntegralHeight = false; deathHistory.AccessibleName = "最近被击杀，击杀者与武器"; records.Controls.Add(deathHistory);
       // The two lists share the same bounds and only the visible one drives the selection.
-      history.SelectedIndexChanged += (o, z) => { if (!showingDeaths) SelectRecord(history); };
-      deathHistory.SelectedIndexChanged += (o, z) => { if (showingDeaths) SelectRecord(deathHistory); };
+      history.SelectedIndexChanged += (sender, e) => { if (!showingDeaths) SelectRecord(history); };
+      deathHistory.SelectedIndexChanged += (sender, e) => { if (showingDeaths) SelectRecord(deathHistory); };
       ShowHistory(false);
       // The clipboard can be held by another process, which raises ExternalException. That case is
       // reported instead of thrown.
-      copyId.Click += (o, z) => { var id = SelectedRecordId(); if (id == null) return; try { Clipboard.SetText(id); State("已复制玩家 ID"); } catch (ExternalException) { State("暂时无法访问剪贴板，请重试。", true); } };
+      copyId.Click += (sender, e) => { var id = SelectedRecordId(); if (id == null) return; try { Clipboard.SetText(id); State("已复制玩家 ID"); } catch (ExternalException) { State("暂时无法访问剪贴板，请重试。", true); } };
 
       BuildWorkspaceFooter();
-      login.Click += async (o, z) => await LoginAsync(); logout.Click += async (o, z) => await LogoutAsync(); listen.Click += OnToggleClick;
+      login.Click += async (sender, e) => await LoginAsync(); logout.Click += async (sender, e) => await LogoutAsync(); listen.Click += OnToggleClick;
       // Only a plain Enter submits the sign-in. SuppressKeyPress keeps the key from reaching the
       // text box.
-      password.KeyDown += async (o, e) => { if (e.KeyCode != Keys.Enter || e.Control || e.Alt || e.Shift) return; e.SuppressKeyPress = true; await LoginAsync(); };
+      password.KeyDown += async (sender, e) => { if (e.KeyCode != Keys.Enter || e.Control || e.Alt || e.Shift) return; e.SuppressKeyPress = true; await LoginAsync(); };
       // Turning the overlay off removes any card already showing.
-      overlayEnabled.CheckedChanged += (o, z) => { if (!overlayEnabled.Checked) overlay.Clear(); };
+      overlayEnabled.CheckedChanged += (sender, e) => { if (!overlayEnabled.Checked) overlay.Clear(); };
       UpdateControls();
     }
 
@@ -136,7 +133,7 @@ namespace GarnoRa {
       button.BackColor = primary ? Theme.Red : Theme.Card; button.ForeColor = primary ? Theme.Background : Theme.Ink; button.UseVisualStyleBackColor = false; button.Cursor = Cursors.Hand;
       // Flat buttons with a fixed BackColor do not grey out on their own, so the disabled look is
       // applied here.
-      button.EnabledChanged += (o, z) => { button.BackColor = button.Enabled ? (primary ? Theme.Red : Theme.Card) : Theme.Hover; button.ForeColor = button.Enabled ? (primary ? Theme.Background : Theme.Ink) : Theme.Muted; button.FlatAppearance.BorderColor = button.Enabled && primary ? Theme.Red : Theme.Line; };
+      button.EnabledChanged += (sender, e) => { button.BackColor = button.Enabled ? (primary ? Theme.Red : Theme.Card) : Theme.Hover; button.ForeColor = button.Enabled ? (primary ? Theme.Background : Theme.Ink) : Theme.Muted; button.FlatAppearance.BorderColor = button.Enabled && primary ? Theme.Red : Theme.Line; };
     }
 
     void UpdateControls() {

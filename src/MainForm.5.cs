@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Drawing.Imaging;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -162,9 +161,9 @@ namespace GarnoRa {
             } catch (OperationCanceledException) {
             } catch (Exception ex) {
                 if (MatchSessionCurrent(epoch, steamId) && !cancellation.IsCancellationRequested && !FeatureAuthError(ex)) {
-                    var e = ex as ApiException;
-                    matchesState.Text = e != null && e.Status == 429 ? "请求较多，请稍后刷新。"
-                        : e != null && e.Status == 404 ? "战报功能正在接入，请稍后刷新。"
+                    var error = ex as ApiException;
+                    matchesState.Text = error != null && error.Status == 429 ? "请求较多，请稍后刷新。"
+                        : error != null && error.Status == 404 ? "战报功能正在接入，请稍后刷新。"
                         : "战报读取失败，请刷新重试。";
                 }
             } finally {
@@ -205,10 +204,10 @@ namespace GarnoRa {
             } catch (OperationCanceledException) {
             } catch (Exception ex) {
                 if (MatchSessionCurrent(epoch, steamId) && request == matchDetailEpoch && !cancellation.IsCancellationRequested && !FeatureAuthError(ex)) {
-                    var e = ex as ApiException;
+                    var error = ex as ApiException;
                     // A 404 clears the stale detail, while other failures keep showing the last
                     // loaded record.
-                    if (e != null && e.Status == 404) { ClearMatchDetail(); matchTitle.Text = "本局记录暂不可用"; }
+                    if (error != null && error.Status == 404) { ClearMatchDetail(); matchTitle.Text = "本局记录暂不可用"; }
                     else matchCoverage.Text = "详情刷新失败，正在显示最近已读取的记录。";
                 }
             } finally {

@@ -107,7 +107,7 @@ namespace GarnoRa
             if (string.IsNullOrWhiteSpace(user) || string.IsNullOrEmpty(secret)) { State("请输入账号与密码。", true); return; }
             // Each attempt takes a new generation, and unchecked allows it to wrap around.
             // Continuations from older attempts compare against it and exit.
-            workspaceOpened = false; ClearPrivateViews(); busy = true; int generation=unchecked(++this.generation);
+            workspaceOpened = false; ClearPrivateViews(); busy = true; int epoch=unchecked(++generation);
             sessionCancellation=new CancellationTokenSource(); UpdateControls(); State("校验版本并登录…", false);
             try
             {
@@ -115,14 +115,14 @@ namespace GarnoRa
                 await Task.Run(() => { if (!offlineTests) ReleaseVerifier.VerifyCurrentInstallation(token); portal.Login(user, secret, token); });
                 // Stop if the form is closing, a newer login began, or the portal did not
                 // authenticate.
-                if (closing || generation != this.generation || !portal.Authenticated) return;
+                if (closing || epoch != generation || !portal.Authenticated) return;
                 workspaceOpened = true; ShowAccount(); UpdateControls(); State("已登录", false); lastEvent.Text = "";
-                await LoadPreferencesAsync(); if (closing || generation != this.generation || !WorkspaceSession) return; await LoadDogtagAsync(true);
+                await LoadPreferencesAsync(); if (closing || epoch != generation || !WorkspaceSession) return; await LoadDogtagAsync(true);
             }
             catch (OperationCanceledException) { }
             catch (Exception error)
             {
-                if (closing || generation != this.generation) return;
+                if (closing || epoch != generation) return;
                 portal.Clear(); workspaceOpened = false; ClearPrivateViews();
                 State(error.Message, true);
             }
@@ -130,7 +130,7 @@ namespace GarnoRa
             {
                 secret = null;
                 // Only the current attempt releases busy and disposes the session source.
-                if (!closing && generation == this.generation) { busy = false;
+                if (!closing && epoch == generation) { busy = false;
                 if (sessionCancellation != null) sessionCancellation.Dispose(); sessionCancellation = null; UpdateControls(); }
             }
         }
@@ -156,8 +156,8 @@ namespace GarnoRa
                     // ms transit expires feedback 1.2 s sooner, while a 90000 ms transit shifts it
                     // by only 60 s.
                     batch.ExpiresUtc=batch.ExpiresUtc.AddMilliseconds(-Math.Min(60000,transit));
-                    foreach(var own in batch.Opponents)
-                        own.ExpiresUtc=own.ExpiresUtc.AddMilliseconds(-Math.Min(60000,transit));
+                    foreach(var opponent in batch.Opponents)
+                        opponent.ExpiresUtc=opponent.ExpiresUtc.AddMilliseconds(-Math.Min(60000,transit));
                 }
                 // Any accepted packet clears the failure count, so backoff restarts at 1 s.
                 bool reset = firstProjection || packet.Reset; failures = 0;
@@ -189,7 +189,7 @@ namespace GarnoRa
                     {
                         portal.RefreshAccount(token);
                         identitySync.Restart();
-                        OnUi(epoch,new Action(ShowAccount));
+                        OnUi(epoch,ShowAccount);
                     }
                     if (useStream)
                     {

@@ -1,10 +1,7 @@
 using System;
-using System.Runtime.CompilerServices;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Threading;
 using System.Threading.Tasks;
-using System.IO.Compression;
 
 namespace GarnoRa {
     internal sealed partial class MainForm : Form {

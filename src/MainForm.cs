@@ -451,13 +451,13 @@ namespace GarnoRa {
         internal static void VerifyFeatureUiRegression() {
             // Reading Handle creates the window handle so the controls behave as they do on
             // screen.
-            using (MainForm form = FeaturePreview(1, true)) { IntPtr handle = form.Handle; _ = handle;
+            using (MainForm form = FeaturePreview(1, true)) { _ = form.Handle;
                 if (!form.hornSend.Enabled || !form.hornBalance.Text.StartsWith("OP 免次数") || !form.broadcastCustom.Enabled || !form.profileSave.Enabled || Array.Exists(form.presetChoices, delegate(FeatureSelect x) { return !x.Enabled; })) throw new Exception("OP 功能权限未独立于付费等级生效");
                 // OP rights must come from the override alone. The fixture reports level 0 and a
                 // balance of 0.
                 if (form.portal.AccountInfo.Level != 0 || form.dogtag.HornBalance != 0) throw new Exception("OP 功能伪造了等级或余额");
             }
-            using (MainForm form = FeaturePreview(1, false)) { IntPtr handle = form.Handle; _ = handle;
+            using (MainForm form = FeaturePreview(1, false)) { _ = form.Handle;
                 if (!form.hornSend.Enabled || !form.broadcastCustom.Enabled || !form.profileSave.Enabled) throw new Exception("已解锁功能入口不可用");
                 if (Choice(form.presetChoices[0]) != "concise" || Choice(form.profilePalette) != "ink") throw new Exception("服务器选项未正确选择");
                 form.presetChoices[0].VerifyMenu(); form.profilePalette.VerifyMenu();
@@ -483,7 +483,7 @@ namespace GarnoRa {
                 return path == "/api/session" ? "{\"csrf_token\":\"offline\"}" : path == PortalClient.LoginPath ? Json.Serializer.Serialize(SelfTests.AssistantSession("assistant", "76561198000000001")) : SelfTests.AccountJson("assistant", "76561198000000001", 4, 4, true, true, false);
             });
             waiting.Login("offline-preview", "offline-password", CancellationToken.None);
-            using (MainForm form = new MainForm(true, waiting)) { IntPtr handle = form.Handle; _ = handle;
+            using (MainForm form = new MainForm(true, waiting)) { _ = form.Handle;
                 form.workspaceOpened = true;
                 Task load = form.LoadDogtagAsync(false);
                 form.ResetFeatures(); FinishOffline(load);

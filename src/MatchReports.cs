@@ -363,11 +363,10 @@ namespace GarnoRa
             Require(client.Matches(System.Threading.CancellationToken.None).Matches.Length == 1 && client.Match(Id, System.Threading.CancellationToken.None).Id == Id, "authenticated report reads");
             Throws<ArgumentException>(() => client.Match("../x", System.Threading.CancellationToken.None));
             checks += 3;
-            Action cancelled = null;
             using (var source = new System.Threading.CancellationTokenSource())
             {
                 source.Cancel();
-                Throws<OperationCanceledException>(cancelled ?? (cancelled = () => client.Matches(source.Token)));
+                Throws<OperationCanceledException>(() => client.Matches(source.Token));
             }
             checks++;
             // A 401 on a report read must leave the client signed out.

@@ -65,8 +65,7 @@ namespace GarnoRa
                 if (window == null)
                 {
                     window = new CardWindow(key);
-                    CardWindow closing = window;
-                    window.FormClosed += (o, e) => windows.Remove(closing);
+                    window.FormClosed += (o, e) => windows.Remove(window);
                 }
                 else { windows.Remove(window); }
                 windows.Add(window);

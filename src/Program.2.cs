@@ -11,8 +11,6 @@ namespace GarnoRa {
     internal static class AssistantUpdater {
     			internal const string ManifestUrl = "https://updates.example/assets/downloads/VelvaVio-latest.signed.json";
 
-    			private const string ModulusXml = "<RSAKeyValue><Modulus>qQp2lrYlrAuM592Z7f+tPXu0HMgnj6U91DLNznLBvN+bsitFTcFb7fJeot/F1emJQQ/C8W+3+lxuBP2xdp+YSrn6A+BUTzpa+JRjLP2FBtdGs1/tjWUKu+phdAITnIlkB8NtU5MtUIfRqTrWXRfValeKY3C71clEMkV76Ke8OoF4shruUSAeMqFyjhfgaIlh4CYFJUYHLYBAFt70K4bed0kCccZUa9ccDB/PGhT4GBgv3sx5uPvjDH/2s2Luje3FmH3i1qQrpN6j/mzSqis808Pp+ywc0xHjx6c5YmLsBMmi7JCDcvXQXxh4CNpOupLl5PieDs1GpIIe+e+QbzO9RRY9sV4k+hk7x7chtcBgxcl8KdXZ7r5QhYGUcC+ii4Q5/xofEsOlrfeEdA6L8EU534w+EZS2bC00daN239hUWA5MTFcuEvLaaApivUoc8cFJ5LjOctp8NMjn/PmT5CUduPvH7RzMfq7I4jby9zEMbjA0iUSOU1hDozBcuAYc62fu9yvyZVX4U3omJfIyvp/PRztmS2TpXHMg/AQKWuYL9prl0D2lZhfQL82FReXzd9/HhBFlzRRjV3Xpqzqouvn4kNt9S/47hmpyEBxk4xG8lIALfuh/EjDjkhaLuVgXaSBgTwnsPHw9xaJrpb42zFc9Kymngh4iFpVIsre9ZrN8SOc=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
-
     			internal static UpdateManifest Check(System.Threading.CancellationToken cancellation) {
     				System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(AppInfo.Site(ManifestUrl));
     				HttpSafety.Configure(request);
@@ -24,10 +22,10 @@ namespace GarnoRa {
     							if (response.StatusCode != System.Net.HttpStatusCode.OK) {
     								throw new UpdateException("更新服务暂不可用。");
     							}
-    							UpdateManifest result = UpdateManifest.Parse(HttpSafety.ReadJson(response, request.RequestUri, 32768, deadline.Check), ModulusXml);
+    							UpdateManifest result = UpdateManifest.Parse(HttpSafety.ReadJson(response, request.RequestUri, 32768, deadline.Check), UpdateTrust.PublicKeyXml);
     							// A correctly signed but older notice is rejected here, so an
     							// earlier release cannot be offered again.
-    							if (result.Version.CompareTo(UpdateManifest.ParseVersion("1.7.0")) < 0) {
+    							if (result.Version.CompareTo(UpdateManifest.ParseVersion(AppInfo.Version)) < 0) {
     								throw new UpdateException("更新服务返回了旧版本，请稍后再试。");
     							}
     							return result;
@@ -127,7 +125,7 @@ namespace GarnoRa {
     			internal static PreparedUpdate Download(UpdateManifest selected, System.Threading.CancellationToken cancellation, System.Action<int> progress) {
     				// The signed text is parsed and verified again rather than trusting the fields
     				// of the object passed in.
-    				UpdateManifest manifest = UpdateManifest.Parse(selected.SignedText, ModulusXml);
+    				UpdateManifest manifest = UpdateManifest.Parse(selected.SignedText, UpdateTrust.PublicKeyXml);
     				if (!manifest.IsNewer) {
     					throw new UpdateException("当前已经是最新版本。");
     				}
@@ -235,7 +233,7 @@ namespace GarnoRa {
     					{"installation", installation},
     					{"parent_pid", parent.Id},
     					{"parent_started", parent.StartTime.ToUniversalTime().Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture)},
-    					{"current_version", "1.7.0"},
+    					{"current_version", AppInfo.Version},
     					{"old_hashes", hashes},
     					{"nonce", System.Guid.NewGuid().ToString("N")}
     				};
@@ -262,7 +260,7 @@ namespace GarnoRa {
     				if (new System.IO.FileInfo(path).Length > 32768) {
     					throw new UpdateException("更新信息超出限制。");
     				}
-    				return UpdateManifest.Parse(System.IO.File.ReadAllText(path, Utf8), ModulusXml);
+    				return UpdateManifest.Parse(System.IO.File.ReadAllText(path, Utf8), UpdateTrust.PublicKeyXml);
     			}
 
     			private static System.Collections.Generic.Dictionary<string, object> ReadJob(string stage) {
@@ -348,7 +346,7 @@ namespace GarnoRa {
     					throw new UpdateException("更新任务凭据无效。");
     				}
     				UpdatePaths.Installation(installation);
-    				if (Json.Text(job, "current_version", 32, true) != "1.7.0") {
+    				if (Json.Text(job, "current_version", 32, true) != AppInfo.Version) {
     					throw new UpdateException("更新工具版本不正确。");
     				}
     				System.Collections.Generic.Dictionary<string, object> oldHashes = Json.Get(job, "old_hashes") as System.Collections.Generic.Dictionary<string, object>;
@@ -574,7 +572,7 @@ namespace GarnoRa {
     						return;
     					}
     					UpdateManifest manifest = ReadManifest(stage);
-    					if (manifest.VersionText != "1.7.0") {
+    					if (manifest.VersionText != AppInfo.Version) {
     						return;
     					}
     					// Ready is written only after the installed files match the signed hashes.
@@ -583,7 +581,7 @@ namespace GarnoRa {
     					}
     					WriteJson(System.IO.Path.Combine(stage, "ready.json"), new System.Collections.Generic.Dictionary<string, object> {
     						{"nonce", nonce},
-    						{"version", "1.7.0"}
+    						{"version", AppInfo.Version}
     					});
     				} catch {
     				}

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace GarnoRa
@@ -269,8 +267,8 @@ namespace GarnoRa
             if (hotkeyRegistered || closing) { return; }
             // These are Win32 MOD_CONTROL, MOD_SHIFT and MOD_NOREPEAT, so holding the keys fires
             // once.
-            const uint controlShift = 0x0002 + 0x0004 + 0x4000;
-            hotkeyRegistered = RegisterHotKey(Handle, PauseHotkey, controlShift, (uint)Keys.F8);
+            const uint modifiers = 0x0002 + 0x0004 + 0x4000;
+            hotkeyRegistered = RegisterHotKey(Handle, PauseHotkey, modifiers, (uint)Keys.F8);
             hotkeyHint.Text = hotkeyRegistered ? "Ctrl + Shift + F8  暂停信息卡" : "快捷键不可用，请使用暂停按钮。";
         }
         protected override void WndProc(ref Message message)

@@ -193,8 +193,8 @@ namespace GarnoRa
                 foreach (var code in new[] { "assistant_disabled", "binding_changed", "assistant_upgrade_required", "session_revoked", "" })
                     Check(new ApiException(403, "denied", code).RequiresReauthentication, "session error ignored");
                 Check(new ApiException(401, "denied", "access_denied").RequiresReauthentication, "401 must revoke");
-                // A code containing a newline is reduced to "". By the rule at 140 it then counts
-                // as a session error.
+                // A code containing a newline is reduced to "". By the empty-code rule above it
+                // then counts as a session error.
                 Check(new ApiException(403, "denied", "wrong\ncode").Code == "", "unsafe error code");
                 try { ReadEvents("event:error\ndata:{\"status\":403,\"error\":\"feature_unavailable\",\"message\":\"未解锁\"}\n\n", packet => { }); throw new Exception("error lost"); }
                 catch (ApiException ex) { Check(ex.Code == "feature_unavailable" && !ex.RequiresReauthentication, "SSE error code lost"); }
@@ -461,7 +461,7 @@ namespace GarnoRa
             {
                 // Freshness uses packet server_time minus event received_at. Here 1006 − 1000 = 6
                 // s is too old, and 1000 − 1002 is 2 s in the future. Both are dropped, which
-                // matches the kill rules at 423 and 433.
+                // matches the kill rules for stale and future events.
                 Check(new EventGate(Steam).Accept(Packet("initial", 1000, false, Death("d", 1000))) == null, "initial death replayed");
                 Check(Ready().Accept(Packet("stale", 1006, false, Death("d", 1000))) == null, "old death displayed");
                 Check(Ready().Accept(Packet("future", 1000, false, Death("d", 1002))) == null, "future death displayed");
@@ -1245,7 +1245,7 @@ namespace GarnoRa
             /// </summary>
             public override int Read(byte[] buffer, int offset, int count) { return base.Read(buffer, offset, Math.Min(count, fragment)); }
         }
-        private sealed class AudioProbe : IFeedbackAudio, IDisposable
+        private sealed class AudioProbe : IFeedbackAudio
         {
             public readonly ManualResetEvent Loaded = new ManualResetEvent(false), ContinueLoad = new ManualResetEvent(false), Playing = new ManualResetEvent(false), Finished = new ManualResetEvent(false);
             public int Plays, Stops;

@@ -182,10 +182,10 @@ internal sealed class EventGate {
 internal sealed class RequestDeadline : IDisposable {
     private readonly CancellationToken cancellation; private readonly int milliseconds; private readonly Stopwatch elapsed=Stopwatch.StartNew(); private readonly System.Threading.Timer timer; private readonly CancellationTokenRegistration registration; private int expired;
     /// <summary>
-    /// Abort runs on cancellation or once when the timer fires (period -1 means it does not
-    /// repeat).
+    /// Abort runs on cancellation or once when the timer fires (an infinite period means it
+    /// does not repeat).
     /// </summary>
-    public RequestDeadline(CancellationToken cancellation,Action abort,int milliseconds){ cancellation.ThrowIfCancellationRequested(); this.cancellation=cancellation; this.milliseconds=milliseconds; registration=cancellation.Register(abort); timer=new System.Threading.Timer(delegate{Interlocked.Exchange(ref expired,1);abort();},null,milliseconds,-1); }
+    public RequestDeadline(CancellationToken cancellation,Action abort,int milliseconds){ cancellation.ThrowIfCancellationRequested(); this.cancellation=cancellation; this.milliseconds=milliseconds; registration=cancellation.Register(abort); timer=new System.Threading.Timer(delegate{Interlocked.Exchange(ref expired,1);abort();},null,milliseconds,Timeout.Infinite); }
     /// <summary>
     /// The stopwatch check reports the timeout even if the timer callback has not run yet.
     /// </summary>
@@ -214,5 +214,5 @@ internal static class HttpSafety {
 /// Version must be a whole number within int range, and a reply without
 /// verification_messages_exempt set to true is rejected.
 /// </summary>
-internal sealed class NotificationPreferences { public string SteamId; public bool Muted; public int Version; public static NotificationPreferences Parse(string text, string expectedSteamId){ Dictionary<string,object> value=Json.Parse(text);string steamId=Json.Text(value,"steam_id",17,true);if(!Json.IsSteamId(steamId)||steamId!=expectedSteamId) throw new IdentityException();double version=Json.Number(value,"version");if(version<0||version>2147483647||Math.Floor(version)!=version||!Json.Bool(value,"verification_messages_exempt")) throw new FormatException("提示设置格式不正确。");return new NotificationPreferences{SteamId=steamId,Muted=Json.Bool(value,"muted"),Version=(int)version};} }
+internal sealed class NotificationPreferences { public string SteamId; public bool Muted; public int Version; public static NotificationPreferences Parse(string text, string expectedSteamId){ Dictionary<string,object> value=Json.Parse(text);string steamId=Json.Text(value,"steam_id",17,true);if(!Json.IsSteamId(steamId)||steamId!=expectedSteamId) throw new IdentityException();double version=Json.Number(value,"version");if(version<0||version>int.MaxValue||Math.Floor(version)!=version||!Json.Bool(value,"verification_messages_exempt")) throw new FormatException("提示设置格式不正确。");return new NotificationPreferences{SteamId=steamId,Muted=Json.Bool(value,"muted"),Version=(int)version};} }
 }
