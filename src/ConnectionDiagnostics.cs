@@ -144,6 +144,6 @@ namespace GarnoRa {
 		/// Null stays null. Values are converted to UTC, and an Unspecified kind is treated as
 		/// local time by ToUniversalTime.
 		/// </summary>
-		private static string Iso(DateTime? value) { return value == null ? null : ((DateTime)value).ToUniversalTime().ToString("o", CultureInfo.InvariantCulture); }
+		private static string Iso(DateTime? value) { return value == null ? null : value.Value.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture); }
 	}
 }

@@ -157,7 +157,7 @@ class Account:
         return {"steam_id": self.steam_id, "muted": self.muted, "version": self.muted_version,
                 "verification_messages_exempt": True}
 
-    def packet(self, cursor, deaths=True):
+    def packet(self, cursor, include_deaths=True):
         """Events after the cursor; without a cursor of this run, a reset with the latest 32."""
         start = None
         if cursor and cursor.startswith(RUN + ".") and cursor[len(RUN) + 1:].isdigit():
@@ -170,7 +170,7 @@ class Account:
         batch = self.events[start:start + 32]
         return {"schema_version": 1, "steam_id": self.steam_id, "cursor": "%s.%d" % (RUN, start + len(batch)),
                 "reset": reset, "server_time": round(time.time(), 3),
-                "events": [public(e) for e in batch if deaths or e["kind"] != "death"]}
+                "events": [public(e) for e in batch if include_deaths or e["kind"] != "death"]}
 
 
 def public(record):
@@ -440,7 +440,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
             with site.lock:
                 record = self.session()
                 account, cursor = record["account"], query.get("cursor")
-                deaths = query.get("include_deaths") == "1"
+                include_deaths = query.get("include_deaths") == "1"
         except Problem as p:
             return self.reply(p.status, {"error": p.code, "message": p.message})
         self.send_response(200)
@@ -457,7 +457,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         try:
             while True:
                 with site.lock:
-                    packet = account.packet(cursor, deaths)
+                    packet = account.packet(cursor, include_deaths)
                     cursor = packet["cursor"]
                 send("data: %s\n\n" % json.dumps(packet, ensure_ascii=False, separators=(",", ":")))
                 seen, beat = int(cursor.rsplit(".", 1)[1]), time.monotonic() + HEARTBEAT
